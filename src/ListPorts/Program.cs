@@ -17,8 +17,7 @@ namespace ListPorts
             XmlWriterSettings settings = new XmlWriterSettings();
             settings.Indent = true;
             settings.IndentChars = "  ";
-            // The settings above are not passed here, so the output is not indented.
-            XmlWriter writer = XmlWriter.Create(builder);
+            XmlWriter writer = XmlWriter.Create(builder, settings);
             XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
             // An empty prefix and namespace stop the serializer emitting the xsi and xsd
             // declarations on the root element.

@@ -275,10 +275,9 @@ namespace RelayTimer
             // on a 64-bit handle that does not fit, which the caller's catch swallows.
             if (hDeviceRegistryKey.ToInt32() != INVALID_HANDLE_VALUE)
             {
-                // lpcbData is a byte count, and it claims 256 bytes although the builder gets no
-                // explicit capacity; the marshaller sizes the native buffer from the builder's
-                // capacity.
-                System.Text.StringBuilder str = new System.Text.StringBuilder();
+                // lpcbData is a byte count: 256 bytes are the builder's 128 UTF-16 characters,
+                // as the marshaller sizes the native buffer from the builder's capacity.
+                System.Text.StringBuilder str = new System.Text.StringBuilder(128);
                 uint lpcbData = 256;
                 int lpReserved = 0;
                 uint lpType;
