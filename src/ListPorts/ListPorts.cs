@@ -28,13 +28,13 @@ namespace ListPorts
                 proc.StartInfo.UseShellExecute = false;
                 proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 proc.Start();
-                // Waits for exit before reading stdout; the list is small, so the pipe buffer
-                // holds it until then.
-                proc.WaitForExit();
 
                 XmlReader reader = XmlReader.Create(proc.StandardOutput);
                 XmlSerializer serializer = new XmlSerializer(typeof(ListPorts));
                 ports = (ListPorts)serializer.Deserialize(reader);
+                // Waits for exit only after reading stdout, so a list larger than the pipe buffer
+                // cannot block the tool while it writes.
+                proc.WaitForExit();
             }
             catch (Exception) {}
             // Any failure to start the tool or parse its output is swallowed, so callers just get

@@ -154,20 +154,20 @@ namespace RelayTimer
             internal int cbSize = Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
             internal Guid classGuid = Guid.Empty;
             internal int devInst = 0;
-            internal int reserved = 0;
+            internal IntPtr reserved = IntPtr.Zero;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack=1)]
         internal class SP_DEVICE_INTERFACE_DATA
         {
             /// <summary>
-            /// Pack=1 changes the size computed here, and SetupAPI checks cbSize against the size
-            /// it expects.
+            /// SetupAPI checks cbSize against the size it expects: 28 bytes in a 32-bit process and
+            /// 32 in a 64-bit one, as reserved is pointer-sized.
             /// </summary>
             internal int cbSize = Marshal.SizeOf(typeof(SP_DEVICE_INTERFACE_DATA));
             internal Guid interfaceClassGuid = Guid.Empty;
             internal int flags = 0;
-            internal int reserved = 0;
+            internal IntPtr reserved = IntPtr.Zero;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack=1)]
@@ -271,9 +271,8 @@ namespace RelayTimer
                 parameterRegistryValueKind,
                 0x00020019);
 
-            // Only INVALID_HANDLE_VALUE counts as failure here; ToInt32 throws OverflowException
-            // on a 64-bit handle that does not fit, which the caller's catch swallows.
-            if (hDeviceRegistryKey.ToInt32() != INVALID_HANDLE_VALUE)
+            // Only INVALID_HANDLE_VALUE counts as failure here; ToInt64 holds a 64-bit handle whole.
+            if (hDeviceRegistryKey.ToInt64() != INVALID_HANDLE_VALUE)
             {
                 // lpcbData is a byte count: 256 bytes are the builder's 128 UTF-16 characters,
                 // as the marshaller sizes the native buffer from the builder's capacity.
@@ -357,7 +356,7 @@ namespace RelayTimer
 
                 // Entries added before an exception are still returned, but that path skips
                 // SetupDiDestroyDeviceInfoList.
-                if (_deviceInfoSet.ToInt32() != INVALID_HANDLE_VALUE)
+                if (_deviceInfoSet.ToInt64() != INVALID_HANDLE_VALUE)
                 {
                     bool next = true;
 

@@ -1,6 +1,7 @@
 /*
  * Stand-in for Windows' setupapi.dll and advapi32.dll, so that ListPorts runs off Windows.
- * Only the calls that ComPortInfo makes, with the 32-bit layouts it declares. The present
+ * Only the calls that ComPortInfo makes, with Windows' layouts: handles and the reserved fields
+ * are pointer-sized, and a structure whose cbSize is not its size here is refused. The present
  * device interfaces come from the file named by SERIAL_DEVICES, read by SetupDiGetClassDevs:
  * one line per interface, tab-separated: interface class GUID, PortName, friendly name.
  */
@@ -17,26 +18,40 @@
 #define ERROR_MORE_DATA 234
 
 typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
-typedef struct { int cbSize; GUID classGuid; int devInst; int reserved; } SP_DEVINFO_DATA;
-typedef struct { int cbSize; GUID interfaceClassGuid; int flags; int reserved; } SP_DEVICE_INTERFACE_DATA;
+typedef struct { int cbSize; GUID classGuid; int devInst; uintptr_t reserved; } SP_DEVINFO_DATA;
+typedef struct { int cbSize; GUID interfaceClassGuid; int flags; uintptr_t reserved; } SP_DEVICE_INTERFACE_DATA;
 typedef struct { char *port, *friendly; } DEVICE;
 typedef struct { DEVICE *devices; int count; } DEVICE_SET;
 
 static DEVICE_SET *sets[MAX_HANDLES];
 static DEVICE *keys[MAX_HANDLES];
 
-static int take_slot(void **table, void *item)
+/* A handle is the address of its slot in the table, so it is as wide as a pointer. */
+static intptr_t take_slot(void **table, void *item)
 {
     for (int i = 0; i < MAX_HANDLES; i++)
-        if (!table[i]) { table[i] = item; return i + 1; }
+        if (!table[i]) { table[i] = item; return (intptr_t)&table[i]; }
     return -1;
+}
+
+static void **slot_of(void **table, intptr_t handle)
+{
+    for (int i = 0; i < MAX_HANDLES; i++)
+        if (handle == (intptr_t)&table[i]) return &table[i];
+    return NULL;
 }
 
 /* A device is its index in its set: devInst in SP_DEVINFO_DATA, reserved in SP_DEVICE_INTERFACE_DATA. */
 static DEVICE *device_of(intptr_t set, int index)
 {
-    DEVICE_SET *s = set > 0 && set <= MAX_HANDLES ? sets[set - 1] : NULL;
+    void **slot = slot_of((void **)sets, set);
+    DEVICE_SET *s = slot ? *slot : NULL;
     return s && index >= 0 && index < s->count ? &s->devices[index] : NULL;
+}
+
+static DEVICE *device_in(intptr_t set, const SP_DEVINFO_DATA *devinfo)
+{
+    return devinfo->cbSize == sizeof *devinfo ? device_of(set, devinfo->devInst) : NULL;
 }
 
 intptr_t SetupDiGetClassDevs(const GUID *g, int enumerator, void *hwnd, int flags)
@@ -64,6 +79,7 @@ intptr_t SetupDiGetClassDevs(const GUID *g, int enumerator, void *hwnd, int flag
 int SetupDiEnumDeviceInterfaces(intptr_t set, void *devinfo, const GUID *g, int index,
                                 SP_DEVICE_INTERFACE_DATA *iface)
 {
+    if (iface->cbSize != sizeof *iface) return 0;
     iface->interfaceClassGuid = *g;
     iface->flags = 1; /* SPINT_ACTIVE */
     iface->reserved = index;
@@ -73,6 +89,7 @@ int SetupDiEnumDeviceInterfaces(intptr_t set, void *devinfo, const GUID *g, int 
 int SetupDiGetDeviceInterfaceDetail(intptr_t set, const SP_DEVICE_INTERFACE_DATA *iface, void *detail,
                                     int size, int *required, SP_DEVINFO_DATA *devinfo)
 {
+    if (iface->cbSize != sizeof *iface || devinfo->cbSize != sizeof *devinfo) return 0;
     devinfo->devInst = iface->reserved;
     *required = 4 + 2 * 256;
     return 0;
@@ -81,7 +98,7 @@ int SetupDiGetDeviceInterfaceDetail(intptr_t set, const SP_DEVICE_INTERFACE_DATA
 int SetupDiGetDeviceRegistryProperty(intptr_t set, const SP_DEVINFO_DATA *devinfo, int property, int *type,
                                      char *buffer, int size, int *required)
 {
-    DEVICE *d = device_of(set, devinfo->devInst);
+    DEVICE *d = device_in(set, devinfo);
     if (!d || property != SPDRP_FRIENDLYNAME || !*d->friendly) return 0;
     *type = REG_SZ;
     *required = strlen(d->friendly) + 1;
@@ -92,14 +109,15 @@ int SetupDiGetDeviceRegistryProperty(intptr_t set, const SP_DEVINFO_DATA *devinf
 
 intptr_t SetupDiOpenDevRegKey(intptr_t set, const SP_DEVINFO_DATA *devinfo, int scope, int profile, int kind, int sam)
 {
-    DEVICE *d = device_of(set, devinfo->devInst);
+    DEVICE *d = device_in(set, devinfo);
     return d ? take_slot((void **)keys, d) : -1;
 }
 
 int RegQueryValueExW(intptr_t key, const uint16_t *name, int reserved, unsigned *type, uint16_t *data,
                      unsigned *cbData)
 {
-    DEVICE *d = key > 0 && key <= MAX_HANDLES ? keys[key - 1] : NULL;
+    void **slot = slot_of((void **)keys, key);
+    DEVICE *d = slot ? *slot : NULL;
     const char *want = "portname";
     while (*want && *name && (*name | 0x20) == *want) name++, want++;
     if (!d || *want || *name || !*d->port) return ERROR_FILE_NOT_FOUND;
@@ -113,17 +131,19 @@ int RegQueryValueExW(intptr_t key, const uint16_t *name, int reserved, unsigned 
 
 int RegCloseKey(intptr_t key)
 {
-    if (key > 0 && key <= MAX_HANDLES) keys[key - 1] = NULL;
+    void **slot = slot_of((void **)keys, key);
+    if (slot) *slot = NULL;
     return 0;
 }
 
 unsigned SetupDiDestroyDeviceInfoList(intptr_t set)
 {
-    DEVICE_SET *s = set > 0 && set <= MAX_HANDLES ? sets[set - 1] : NULL;
+    void **slot = slot_of((void **)sets, set);
+    DEVICE_SET *s = slot ? *slot : NULL;
     if (!s) return 0;
     for (int i = 0; i < s->count; i++) free(s->devices[i].port), free(s->devices[i].friendly);
     free(s->devices);
     free(s);
-    sets[set - 1] = NULL;
+    *slot = NULL;
     return 1;
 }

@@ -62,6 +62,12 @@ namespace ListPorts.Tests
                 Assert.Equal(new[] { "COM3|USB Serial Device (COM3)", "COM4|Modem (COM4)" },
                     Pairs(ListPorts.EnumPorts()));
 
+                // More XML than a pipe holds: ListPorts.exe must not block writing it.
+                Devices(Enumerable.Range(1, 1000).Select(n => ComPort + "\tCOM" + n + "\tPort").ToArray());
+                var many = System.Threading.Tasks.Task.Run(() => ListPorts.EnumPorts());
+                Assert.True(many.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(1000, many.Result.Length);
+
                 Directory.SetCurrentDirectory(Path.GetTempPath());
                 Assert.Empty(ListPorts.EnumPorts());
             }
