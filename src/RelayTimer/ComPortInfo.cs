@@ -442,16 +442,16 @@ namespace RelayTimer
 
         public static SerialDeviceInfo[] EnumAllSerialPortsInfo()
         {
-            Guid guid = new Guid(GUID_DEVINTERFACE_COMPORT);
-            SerialDeviceInfo[] result1 = EnumSerialPortsInfo(guid);
-            Guid guid2 = new Guid(GUID_DEVINTERFACE_MODEM);
-            SerialDeviceInfo[] result2 = EnumSerialPortsInfo(guid2);
-            System.Collections.ArrayList al = new System.Collections.ArrayList();
+            Guid comPortGuid = new Guid(GUID_DEVINTERFACE_COMPORT);
+            SerialDeviceInfo[] comPorts = EnumSerialPortsInfo(comPortGuid);
+            Guid modemGuid = new Guid(GUID_DEVINTERFACE_MODEM);
+            SerialDeviceInfo[] modems = EnumSerialPortsInfo(modemGuid);
+            System.Collections.ArrayList allPorts = new System.Collections.ArrayList();
 
-            al.AddRange(result1);
-            al.AddRange(result2);
+            allPorts.AddRange(comPorts);
+            allPorts.AddRange(modems);
                     
-            return (SerialDeviceInfo[])al.ToArray(typeof(SerialDeviceInfo));
+            return (SerialDeviceInfo[])allPorts.ToArray(typeof(SerialDeviceInfo));
         }
 
         /// <summary>
