@@ -281,9 +281,9 @@ namespace RelayTimer
                 int lpReserved = 0;
                 uint lpType;
                 
-                int Result = RegQueryValueEx(hDeviceRegistryKey, "PortName", lpReserved, out lpType, str, ref lpcbData);
+                int status = RegQueryValueEx(hDeviceRegistryKey, "PortName", lpReserved, out lpType, str, ref lpcbData);
                 // On any error code the name stays empty, which makes the caller skip the device.
-                if (Result == 0)
+                if (status == 0)
                     {
                         result = str.ToString();                    
                     }
