@@ -1,7 +1,7 @@
 /*
  * Stand-in for Windows' setupapi.dll and advapi32.dll, so that ListPorts runs off Windows.
- * Only the calls that ComPortInfo makes, with Windows' layouts: handles and the reserved fields
- * are pointer-sized, and a structure whose cbSize is not its size here is refused. The present
+ * Only the calls that ComPortInfo makes, with Windows' layouts: the reserved fields are
+ * pointer-sized, and a structure whose cbSize is not its size here is refused. The present
  * device interfaces come from the file named by SERIAL_DEVICES, read by SetupDiGetClassDevs:
  * one line per interface, tab-separated: interface class GUID, PortName, friendly name.
  */
@@ -26,26 +26,17 @@ typedef struct { DEVICE *devices; int count; } DEVICE_SET;
 static DEVICE_SET *sets[MAX_HANDLES];
 static DEVICE *keys[MAX_HANDLES];
 
-/* A handle is the address of its slot in the table, so it is as wide as a pointer. */
-static intptr_t take_slot(void **table, void *item)
+static int take_slot(void **table, void *item)
 {
     for (int i = 0; i < MAX_HANDLES; i++)
-        if (!table[i]) { table[i] = item; return (intptr_t)&table[i]; }
+        if (!table[i]) { table[i] = item; return i + 1; }
     return -1;
-}
-
-static void **slot_of(void **table, intptr_t handle)
-{
-    for (int i = 0; i < MAX_HANDLES; i++)
-        if (handle == (intptr_t)&table[i]) return &table[i];
-    return NULL;
 }
 
 /* A device is its index in its set: devInst in SP_DEVINFO_DATA, reserved in SP_DEVICE_INTERFACE_DATA. */
 static DEVICE *device_of(intptr_t set, int index)
 {
-    void **slot = slot_of((void **)sets, set);
-    DEVICE_SET *s = slot ? *slot : NULL;
+    DEVICE_SET *s = set > 0 && set <= MAX_HANDLES ? sets[set - 1] : NULL;
     return s && index >= 0 && index < s->count ? &s->devices[index] : NULL;
 }
 
@@ -116,8 +107,7 @@ intptr_t SetupDiOpenDevRegKey(intptr_t set, const SP_DEVINFO_DATA *devinfo, int 
 int RegQueryValueExW(intptr_t key, const uint16_t *name, int reserved, unsigned *type, uint16_t *data,
                      unsigned *cbData)
 {
-    void **slot = slot_of((void **)keys, key);
-    DEVICE *d = slot ? *slot : NULL;
+    DEVICE *d = key > 0 && key <= MAX_HANDLES ? keys[key - 1] : NULL;
     const char *want = "portname";
     while (*want && *name && (*name | 0x20) == *want) name++, want++;
     if (!d || *want || *name || !*d->port) return ERROR_FILE_NOT_FOUND;
@@ -131,19 +121,17 @@ int RegQueryValueExW(intptr_t key, const uint16_t *name, int reserved, unsigned 
 
 int RegCloseKey(intptr_t key)
 {
-    void **slot = slot_of((void **)keys, key);
-    if (slot) *slot = NULL;
+    if (key > 0 && key <= MAX_HANDLES) keys[key - 1] = NULL;
     return 0;
 }
 
 unsigned SetupDiDestroyDeviceInfoList(intptr_t set)
 {
-    void **slot = slot_of((void **)sets, set);
-    DEVICE_SET *s = slot ? *slot : NULL;
+    DEVICE_SET *s = set > 0 && set <= MAX_HANDLES ? sets[set - 1] : NULL;
     if (!s) return 0;
     for (int i = 0; i < s->count; i++) free(s->devices[i].port), free(s->devices[i].friendly);
     free(s->devices);
     free(s);
-    *slot = NULL;
+    sets[set - 1] = NULL;
     return 1;
 }
